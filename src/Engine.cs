@@ -40,6 +40,59 @@ namespace Valrito.AutoReply
 
         public Engine(Outlook.Application app) { _app = app; }
 
+        public void Start()
+        {
+            _app.NewMailEx += OnNewMailEx;
+            Rehook();
+            _timer = new System.Windows.Forms.Timer { Interval = 1000 };
+            _timer.Tick += bk;
+            _timer.Start();
+        }
+
+        // Watches every account's Inbox and the folder of every ticked rule that names one;
+        // called again whenever the rules change.
+        public void Rehook()
+        {
+            Unhook();
+            foreach (Outlook.Account a in _app.Session.Accounts)
+            {
+                try
+                {
+                    var inbox = a.DeliveryStore.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderInbox);
+                    _inboxIds.Add(inbox.EntryID);
+                    Watch(inbox);
+                }
+                catch (Exception ex) { Log.Error("watch Inbox of " + a.SmtpAddress, ex); }
+            }
+            foreach (var r in Settings.Current.Rules)
+            {
+                if (!r.Enabled || r.FolderEntryId.Length == 0) continue;
+                try { Watch(_app.Session.GetFolderFromID(r.FolderEntryId)); }
+                catch (Exception ex) { Log.Error("watch folder of " + r.Name, ex); }
+            }
+        }
+
+        private void Watch(Outlook.MAPIFolder folder)
+        {
+            var items = folder.Items;
+            items.ItemAdd += OnItemAdd;
+            _watched.Add(items);
+        }
+
+        private void Unhook()
+        {
+            foreach (var items in _watched) items.ItemAdd -= OnItemAdd;
+            _watched.Clear();
+            _inboxIds.Clear();
+        }
+
+        public void Stop()
+        {
+            if (_timer != null) { _timer.Stop(); _timer.Dispose(); _timer = null; }
+            _app.NewMailEx -= OnNewMailEx;
+            Unhook();
+        }
+
         private void OnNewMailEx(string ids)
         {
             foreach (string id in ids.Split(','))
@@ -239,9 +292,9 @@ namespace Valrito.AutoReply
                 if (r.Category.Trim().Length > 0)
                 {
                     string cat = mail.Categories ?? "";
-                    // This is a substring test, so an existing category "Sales Team" already
-                    // counts as having "Sales".
-                    if (cat.IndexOf(r.Category.Trim(), StringComparison.OrdinalIgnoreCase) < 0)
+                    // Outlook separates categories with ", "; each is compared by whole name, so
+                    // "Sales Team" does not count as having "Sales".
+                    if (!Array.Exists(cat.Split(new[] { ", " }, StringSplitOptions.None), c => string.Equals(c.Trim(), r.Category.Trim(), StringComparison.OrdinalIgnoreCase)))
                     {
                         mail.Categories = cat.Length > 0 ? cat + ", " + r.Category.Trim() : r.Category.Trim();
                         saved = true; done.Add("category " + r.Category.Trim());

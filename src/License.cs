@@ -18,8 +18,7 @@ namespace Valrito.AutoReply
         /// </summary>
         public string Id = "", Name = "", Key = "";
         /// <summary>
-        /// Kept at 2 when the payload's computer count does not parse, because int.TryParse writes
-        /// 0 on failure only into a fresh variable here; see TryParse.
+        /// Kept at 2 when the payload's computer count does not parse; see TryParse.
         /// </summary>
         public int Computers = 2;
         public DateTime Issued;
@@ -111,9 +110,10 @@ namespace Valrito.AutoReply
                 string[] f = Encoding.UTF8.GetString(payload).Split('|');
                 if (f.Length < 5 || f[0] != "AR1") return false;
                 var li = new LicenseInfo { Id = f[1], Name = f[4], Key = s };
-                // Passing the field with out overwrites the default: an unparsable count becomes
-                // 0, not 2.
-                int.TryParse(f[2], out li.Computers);
+                // TryParse writes 0 on failure, so the count is taken only when it parses and
+                // the default of 2 stays otherwise.
+                int computers;
+                if (int.TryParse(f[2], out computers)) li.Computers = computers;
                 // An unparsable date leaves DateTime.MinValue, which the status text treats as "no
                 // issue date".
                 DateTime.TryParseExact(f[3], "yyyyMMdd", null,

@@ -52,7 +52,7 @@ namespace Valrito.AutoReply {
 
 	class RulesForm : Form {
 		readonly SettingsData _work;
-		readonly ListView _lv = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, CheckBoxes = true, HideSelection = false, GridLines = true };
+		readonly ListView _lv = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, CheckBoxes = true, HideSelection = false, MultiSelect = false, GridLines = true };
 		bool _loading;
 
 		public RulesForm() {

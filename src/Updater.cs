@@ -15,7 +15,7 @@ namespace Valrito.AutoReply
     internal static class Updater
     {
         public const string ManifestUrl = "http://203.0.113.10/autoreply/update.json";
-        private const string AllowedPrefix = "http://203.0.113.10/autoreply/";
+        public const string Current = Product.Version;
         public static string ReadyVersion;
         public static string ReadyNotes = "";
         public static string LastError = "";
@@ -29,6 +29,12 @@ namespace Valrito.AutoReply
             "zunhUI6276piIO1nTXBEbj0Gsd2ittWqayNXIlXTFOqQt9+qCXFiR4y5ucJ7EXH+W4yMpCcG+5MnFj1xeeAPK4FyDwL28N6rHfxaBi2GNi/OPQR97Kt2fkGphkA" +
             "9IuB5L4z7q3wZcSjC8dv9iLkVBTHP5FuFrE+ZVa3eUTDR+qxiS9YlV9c5Y2vPcJKTlfRlnDJOIIE6iyp3TniVwQyP1YkzO/gnWLqiniqk0LXJfnx5AnK9/W4wPV" +
             "ol4IMVe1I26Rq9GRGjSsaGB01+ma+oorlvehsUFfgaN9uZ2ZaJ</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+
+        // Downloads must come from the folder that holds the manifest.
+        private static string AllowedPrefix
+        {
+            get { string u = Settings.Current.UpdateUrl; return u.Substring(0, u.LastIndexOf('/') + 1); }
+        }
 
         private static string InstallDir
         {
@@ -179,7 +185,7 @@ namespace Valrito.AutoReply
             {
                 // The '?t=' keeps any proxy in between from handing back an old
                 // copy of this small file.
-                byte[] raw = http.DownloadData(ManifestUrl + "?t=" + DateTime.UtcNow.Ticks);
+                byte[] raw = http.DownloadData(Settings.Current.UpdateUrl + "?t=" + DateTime.UtcNow.Ticks);
                 using (var ms = new MemoryStream(raw))
                     m = (UpdateManifest)new DataContractJsonSerializer(typeof(UpdateManifest)).ReadObject(ms);
             }
@@ -264,6 +270,26 @@ namespace Valrito.AutoReply
                 "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + script + "\"")
             { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden };
             Process.Start(psi);
+        }
+    }
+
+    // The manifest the update server publishes, as JSON.
+    public class UpdateManifest
+    {
+        public string app, version, url, sha256, notes, sig;
+        public long size;
+
+        // The text the signature covers: every field but sig, in this order.
+        public string SignedText()
+        {
+            return string.Join("\n", new[] { app, version, url, size.ToString(), sha256, notes ?? "" });
+        }
+
+        public static string Hex(byte[] b)
+        {
+            var sb = new StringBuilder(b.Length * 2);
+            foreach (byte x in b) sb.Append(x.ToString("x2"));
+            return sb.ToString();
         }
     }
 }
