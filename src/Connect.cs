@@ -60,6 +60,7 @@ namespace Valrito.AutoReply {
         void StartUpdateChecks() {
             try {
                 Updater.LoadStaged();
+                Refresh();   // the Updates button shows an update staged earlier
                 _updTimer = new Timer { Interval = 60000 }; // first check a minute after Outlook is up
                 _updTimer.Tick += (s, e) => {
                     // The one-minute first interval is replaced after the first tick. Every later

@@ -28,7 +28,7 @@ namespace Valrito.AutoReply {
 		CheckedListBox _accounts;
 		DateTimePicker _start, _end, _from, _to;
 		NumericUpDown _delay, _oncePer, _maxPerDay;
-		Label _folderLbl, _moveLbl;
+		Label _folderLbl, _moveLbl, _tested;
 
 		public RuleEditor(RuleData r, SettingsData s) {
 			_r = r; _s = s;
@@ -57,7 +57,8 @@ namespace Valrito.AutoReply {
 			ok.Name = "OK";
 			var test = Ui.B("Send a test to myself", 200, (a, b) => Test());
 			test.Name = "Test";
-			bottom.Controls.Add(cancel); bottom.Controls.Add(ok); bottom.Controls.Add(test);
+			_tested = new Label { AutoSize = true, ForeColor = Color.DarkGreen, Margin = new Padding(3, 10, 3, 3) };
+			bottom.Controls.Add(cancel); bottom.Controls.Add(ok); bottom.Controls.Add(test); bottom.Controls.Add(_tested);
 			CancelButton = cancel;
 			Controls.Add(tabs); Controls.Add(bottom);
 		}
@@ -273,7 +274,7 @@ namespace Valrito.AutoReply {
 				var f = new MailFacts { Sender = "sample.sender@example.com", SenderName = "Sample Sender", Subject = "Sample subject", OwnAddress = acct.SmtpAddress, AccountSmtp = acct.SmtpAddress };
 				Connect.Engine.SendReply(t, null, acct, f, _s, acct.SmtpAddress);
 				Log.Activity("TEST", acct.DisplayName, acct.SmtpAddress, "[TEST] " + Rules.Fill(t.Subject, f, t), t.Name + ": test reply sent to " + acct.SmtpAddress);
-				MessageBox.Show("A test reply was sent to " + acct.SmtpAddress + ".", Cap);
+				_tested.Text = "Test reply sent to " + acct.SmtpAddress;
 			} catch (Exception ex) {
 				Log.Error("test reply", ex);
 				MessageBox.Show("The test reply could not be sent: " + ex.Message, Cap);

@@ -8,10 +8,11 @@ namespace Valrito.AutoReply.Tests
 {
     public class StartTests : TestEnv
     {
-        class Ribbon : IRibbonUI, IRibbonControl
+        internal class Ribbon : IRibbonUI, IRibbonControl
         {
             public int Invalidated;
-            public void Invalidate() { Invalidated++; }
+            public Action OnInvalidate = () => { };
+            public void Invalidate() { Invalidated++; OnInvalidate(); }
             public string Id { get; set; }
         }
 

@@ -60,11 +60,18 @@ namespace Valrito.AutoReply.Tests
             File.WriteAllLines(Path.Combine(Settings.Dir, "update", "version.txt"), new[] { "9.1.0", "Faster" });
             try
             {
-                Updater.LoadStaged();
+                // Found at start-up, and shown as soon as the ribbon is redrawn.
                 var c = new Connect();
-                Assert.Equal("Update Ready", c.GetUpdateLabel(null));
-                Assert.StartsWith("Version 9.1.0 is downloaded.", c.GetUpdateTip(null));
+                string label = null, tip = null;
+                var ribbon = new StartTests.Ribbon { OnInvalidate = () => { label = c.GetUpdateLabel(null); tip = c.GetUpdateTip(null); } };
+                Array custom = new object[0];
+                c.OnConnection(App, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+                c.OnRibbonLoad(ribbon);
+                c.OnStartupComplete(ref custom);
+                Assert.True(Pump(() => label == "Update Ready", 8000));
+                Assert.StartsWith("Version 9.1.0 is downloaded.", tip);
                 Assert.Equal("Faster", Updater.ReadyNotes);
+                c.OnBeginShutdown(ref custom);
             }
             finally { File.Delete(Staged); Updater.ReadyVersion = null; Updater.LoadStaged(); }
         }
