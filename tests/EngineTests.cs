@@ -28,6 +28,30 @@ namespace Valrito.AutoReply.Tests
         }
 
         [Fact]
+        public void Licence_check_stays_in_force_without_a_key_that_verifies()
+        {
+            // A well-formed payload under a signature that does not verify, pasted inside other text.
+            string payload = Convert.ToBase64String(Encoding.UTF8.GetBytes("AR1|X-1|5|20260101|Mallory")).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            LicenseInfo li;
+            Assert.False(License.TryParse("Your key:\n  AR1." + payload + "." + Convert.ToBase64String(new byte[64]).TrimEnd('=') + "\nThanks", out li));
+            Assert.Null(li);
+            Assert.False(License.TryParse("no key here", out li));
+
+            Rule("Thanks");
+            License.Remove();
+            Assert.Equal("Enter License", new Connect().GetLicenseLabel(null));
+            Deliver("From: Ann Lee <ann@client.test>|To: you@example.com|Subject: Unlicensed");
+            Assert.False(Pump(() => Activity().Any(a => !a.StartsWith("INFO")), 2500));
+            Assert.Empty(Sent());
+
+            using (var f = new LicenseForm(true))
+            {
+                f.Show();
+                Assert.StartsWith("Not licensed yet", FormsTests.Field<System.Windows.Forms.Label>(f, "_status").Text);
+            }
+        }
+
+        [Fact]
         public void Reply_is_filled_and_sent_from_the_receiving_account()
         {
             string logo = Path.Combine(Root, "logo.png"), doc = Path.Combine(Root, "terms.pdf");
