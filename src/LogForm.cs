@@ -86,8 +86,10 @@ namespace Valrito.AutoReply
                 // six fields are written.
                 lines.AddRange(Rows().Select(r => string.Join(",", r.Take(6).Select(x => "\"" + (x ?? "").Replace("\"", "\"\"") + "\""))));
                 // A UTF-8 byte order mark is written so Excel reads non-ASCII characters correctly
-                // when opening the file.
-                File.WriteAllLines(d.FileName, lines, new UTF8Encoding(true));
+                // when opening the file. A file that cannot be written (open elsewhere, no write
+                // access) is reported rather than taking the window down.
+                try { File.WriteAllLines(d.FileName, lines, new UTF8Encoding(true)); }
+                catch (Exception ex) { MessageBox.Show("The log could not be saved: " + ex.Message, "914 Auto Reply for Outlook"); }
             }
         }
     }

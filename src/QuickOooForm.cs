@@ -24,18 +24,19 @@ namespace Valrito.AutoReply
             // outside-company settings carry over; otherwise a fresh preset is used and only added
             // to the list on save.
             RuleData r = (s.Rules.FirstOrDefault(x => x.Name == "Out of office")) ?? Presets.OutOfOffice();
-            // A rule without a date range or one that already ended gets a new window: from now
-            // until 5 PM seven days after today.
+            // A rule without a date range or one that already ended is offered a new window: from
+            // now until 5 PM seven days after today. The rule itself only changes on save.
+            DateTime start = r.Start, end = r.End;
             if (!r.UseDateRange || r.End < DateTime.Now)
             {
-                r.Start = DateTime.Now;                        // away until next week by default
-                r.End = DateTime.Today.AddDays(7).AddHours(17);
+                start = DateTime.Now;                          // away until next week by default
+                end = DateTime.Today.AddDays(7).AddHours(17);
             }
 
             FlowLayoutPanel help = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 128, Padding = new Padding(10),
                 FlowDirection = FlowDirection.TopDown };
-            dtStart = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "ddd MM/dd/yyyy  h:mm tt", Width = 230, Value = r.Start };
-            dtEnd = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "ddd MM/dd/yyyy  h:mm tt", Width = 230, Value = r.End };
+            dtStart = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "ddd MM/dd/yyyy  h:mm tt", Width = 230, Value = start };
+            dtEnd = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "ddd MM/dd/yyyy  h:mm tt", Width = 230, Value = end };
             help.Controls.Add(Ui.Row(new Label { Text = "I am away from", AutoSize = true, Margin = new Padding(3, 6, 3, 0) }, dtStart,
                 new Label { Text = "until", AutoSize = true, Margin = new Padding(6, 6, 6, 0) }, dtEnd));
             chkFwd = new CheckBox { Text = "Forward my emails to:", AutoSize = true, Checked = r.DoForward, Margin = new Padding(3, 8, 3, 0) };

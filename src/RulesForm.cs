@@ -188,8 +188,10 @@ namespace Valrito.AutoReply {
 				// Only the rules and the signature are written; other settings stay out of the
 				// export.
 				var copy = new SettingsData { Rules = _work.Rules, Signature = _work.Signature };
-				Settings.SaveTo(d.FileName, copy);
-				MessageBox.Show("Rules exported.", "914 Auto Reply for Outlook");
+				try {
+					Settings.SaveTo(d.FileName, copy);
+					MessageBox.Show("Rules exported.", "914 Auto Reply for Outlook");
+				} catch (Exception e) { MessageBox.Show("That file could not be written: " + e.Message, "914 Auto Reply for Outlook"); }
 			}
 		}
 		void Import() {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -27,6 +28,30 @@ namespace Valrito.AutoReply.Tests
             return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
         }
 
+        // Answers the dialogs that the click opens, as a user would: the file dialog with the path
+        // typed in, each message box with Yes or OK. Returns their captions in order.
+        internal static List<string> Answering(string path, Action click)
+        {
+            var seen = new List<string>();
+            Form last = null;
+            using (var t = new Timer { Interval = 100 })
+            {
+                t.Tick += (a, b) =>
+                {
+                    var top = Application.OpenForms.Cast<Form>().Last();
+                    if (top == last || !top.Modal) return;
+                    last = top; seen.Add(top.Text);
+                    var name = All(top).FirstOrDefault(c => c.GetType() == typeof(ComboBox) && Path.HasExtension(c.Text));
+                    if (name != null) name.Text = path;
+                    // Clicked once the tick is over, as the button's dialog loops until it closes.
+                    top.BeginInvoke((Action)All(top).OfType<Button>().First(x => new[] { "Save", "Yes", "OK" }.Contains(x.Text)).PerformClick);
+                };
+                t.Start();
+                click();
+            }
+            return seen;
+        }
+
         static string Saved() { return File.ReadAllText(Path.Combine(Settings.Dir, "settings.json")); }
 
         [Fact]
@@ -50,6 +75,11 @@ namespace Valrito.AutoReply.Tests
                 // Nothing reaches the settings before Save.
                 Assert.Equal(2, S.Rules.Count);
                 Assert.Contains("\"Beta\"", Saved());
+                // A file open elsewhere is reported, not thrown out of the window.
+                string json = Path.Combine(Root, "rules.json");
+                using (new FileStream(json, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                    Answering(json, () => Click(f, "Export rules..."));
+                Assert.Equal(0, new FileInfo(json).Length);
                 Click(f, "Save");
                 Assert.Equal(DialogResult.OK, f.DialogResult);
             }
@@ -94,6 +124,17 @@ namespace Valrito.AutoReply.Tests
             // The saved rule is found again by its name, not added twice.
             using (var f = new QuickOooForm()) { f.Show(); Click(f, "Turn on"); }
             Assert.Equal(2, S.Rules.Count);
+
+            // A window that has ended is offered a new one, but Cancel leaves the rule as it was.
+            var ended = DateTime.Today.AddDays(-2);
+            S.Rules[0].Start = ended.AddDays(-3); S.Rules[0].End = ended;
+            using (var f = new QuickOooForm())
+            {
+                f.Show();
+                Assert.True(Field<DateTimePicker>(f, "dtEnd").Value > DateTime.Now);
+                Click(f, "Cancel");
+            }
+            Assert.Equal(ended, S.Rules[0].End);
         }
 
         [Fact]
@@ -114,6 +155,14 @@ namespace Valrito.AutoReply.Tests
                 Assert.Equal(2, lv.Items.Count);
                 Field<TextBox>(f, "find").Text = "newsletter";
                 Assert.Equal("SKIPPED", lv.Items.Cast<ListViewItem>().Single().SubItems[1].Text);
+
+                // Export writes the matching rows; a file open elsewhere is reported instead.
+                string csv = Path.Combine(Root, "log.csv");
+                Answering(csv, () => Click(f, "Export to Excel (CSV)..."));
+                Assert.Equal(2, File.ReadAllLines(csv).Length);
+                Assert.Contains("\"SKIPPED\",", File.ReadAllText(csv));
+                using (new FileStream(csv, FileMode.Open, FileAccess.Read, FileShare.None))
+                    Assert.Equal("914 Auto Reply for Outlook", Answering(csv, () => Click(f, "Export to Excel (CSV)...")).Last());
             }
         }
     }
