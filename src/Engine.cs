@@ -45,7 +45,7 @@ namespace Valrito.AutoReply
             _app.NewMailEx += OnNewMailEx;
             Rehook();
             _timer = new System.Windows.Forms.Timer { Interval = 1000 };
-            _timer.Tick += bk;
+            _timer.Tick += OnTick;
             _timer.Start();
         }
 
@@ -188,8 +188,7 @@ namespace Valrito.AutoReply
             // The body is read lazily, only when a rule needs it, because reading the body of
             // large mail is slow. Errors are returned as an empty string.
             f.Body           = () => { try { return mail.Body ?? ""; } catch { return ""; } };
-            string snd = f.Sender;
-            f.IsContact      = () => IsContact(snd);
+            f.IsContact      = () => IsContact(f.Sender);
             return f;
         }
 
@@ -309,7 +308,7 @@ namespace Valrito.AutoReply
                 // object may no longer be valid.
                 if (r.MoveEntryId.Length > 0)
                 {
-                    var dest = (Outlook.MAPIFolder)_app.Session.GetFolderFromID(r.MoveEntryId, r.MoveStoreId);
+                    var dest = _app.Session.GetFolderFromID(r.MoveEntryId, r.MoveStoreId);
                     mail.Move(dest);
                     done.Add("moved to " + r.MovePath);
                 }
@@ -321,7 +320,7 @@ namespace Valrito.AutoReply
             Log.Activity(r.DoReply ? "REPLIED" : "ACTION", acctName, f.Sender, f.Subject, r.Name + ": " + string.Join(", ", done));
         }
 
-        private void bk(object s, EventArgs e) { Process(); }
+        private void OnTick(object s, EventArgs e) { Process(); }
 
         // ---------------- send ----------------
 
@@ -565,7 +564,7 @@ namespace Valrito.AutoReply
                 // Single quotes are doubled so the address cannot end the quoted string in the
                 // Find filter.
                 string s = addr.Replace("'", "''");
-                return (dynamic)items.Find("[Email1Address] = '" + s + "' OR [Email2Address] = '" + s + "' OR [Email3Address] = '" + s + "'") != null;
+                return items.Find("[Email1Address] = '" + s + "' OR [Email2Address] = '" + s + "' OR [Email3Address] = '" + s + "'") != null;
             }
             catch { return false; }
         }
