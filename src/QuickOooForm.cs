@@ -23,7 +23,7 @@ namespace Valrito.AutoReply
             // Reuses the saved "Out of office" rule when one exists, so its message, forward and
             // outside-company settings carry over; otherwise a fresh preset is used and only added
             // to the list on save.
-            RuleData r = (s.Rules.FirstOrDefault(x => x.Name == "Out of office")) ?? Presets.OutOfOffice();
+            RuleData r = s.Rules.FirstOrDefault(x => x.Name == "Out of office") ?? Presets.OutOfOffice();
             // A rule without a date range or one that already ended is offered a new window: from
             // now until 5 PM seven days after today. The rule itself only changes on save.
             DateTime start = r.Start, end = r.End;
@@ -33,17 +33,17 @@ namespace Valrito.AutoReply
                 end = DateTime.Today.AddDays(7).AddHours(17);
             }
 
-            FlowLayoutPanel help = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 128, Padding = new Padding(10),
+            FlowLayoutPanel top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 128, Padding = new Padding(10),
                 FlowDirection = FlowDirection.TopDown };
             dtStart = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "ddd MM/dd/yyyy  h:mm tt", Width = 230, Value = start };
             dtEnd = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "ddd MM/dd/yyyy  h:mm tt", Width = 230, Value = end };
-            help.Controls.Add(Ui.Row(new Label { Text = "I am away from", AutoSize = true, Margin = new Padding(3, 6, 3, 0) }, dtStart,
+            top.Controls.Add(Ui.Row(new Label { Text = "I am away from", AutoSize = true, Margin = new Padding(3, 6, 3, 0) }, dtStart,
                 new Label { Text = "until", AutoSize = true, Margin = new Padding(6, 6, 6, 0) }, dtEnd));
             chkFwd = new CheckBox { Text = "Forward my emails to:", AutoSize = true, Checked = r.DoForward, Margin = new Padding(3, 8, 3, 0) };
             txtFwd = new TextBox { Width = 340, Text = r.ForwardTo, Margin = new Padding(3, 6, 3, 0) };
-            help.Controls.Add(Ui.Row(chkFwd, txtFwd));
+            top.Controls.Add(Ui.Row(chkFwd, txtFwd));
             chkOutside = new CheckBox { Text = "Only reply to people outside my company", AutoSize = true, Checked = r.OnlyOutsideCompany };
-            help.Controls.Add(chkOutside);
+            top.Controls.Add(chkOutside);
 
             editor = new HtmlEditor { Dock = DockStyle.Fill }; editor.Html = r.MessageHtml;
 
@@ -75,7 +75,7 @@ namespace Valrito.AutoReply
 
             // Fill-docked editor is added before the top and bottom panels so it takes only the
             // space they leave.
-            Controls.Add(editor); Controls.Add(help); Controls.Add(actions);
+            Controls.Add(editor); Controls.Add(top); Controls.Add(actions);
         }
     }
 }

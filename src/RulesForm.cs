@@ -57,14 +57,12 @@ namespace Valrito.AutoReply {
 
 		public RulesForm() {
 			// Work on copies so Cancel leaves the real settings alone.
-			using (var m = new MemoryStream()) {
-				// Saving to a file and parsing it back gives _work its own copy of every rule, so
-				// edits here never touch Settings.Current until Save.
-				Settings.SaveTo(Path.Combine(Settings.Dir, "edit.tmp.json"), Settings.Current);
-				using (var f = File.OpenRead(Path.Combine(Settings.Dir, "edit.tmp.json"))) _work = Settings.Parse(f);
-				// The temp file is removed at once; only the parsed copy is kept.
-				File.Delete(Path.Combine(Settings.Dir, "edit.tmp.json"));
-			}
+			// Saving to a file and parsing it back gives _work its own copy of every rule, so
+			// edits here never touch Settings.Current until Save.
+			Settings.SaveTo(Path.Combine(Settings.Dir, "edit.tmp.json"), Settings.Current);
+			using (var f = File.OpenRead(Path.Combine(Settings.Dir, "edit.tmp.json"))) _work = Settings.Parse(f);
+			// The temp file is removed at once; only the parsed copy is kept.
+			File.Delete(Path.Combine(Settings.Dir, "edit.tmp.json"));
 			Text = "914 Auto Reply for Outlook - Rules";
 			this.Font = Ui.Font;
 			StartPosition = FormStartPosition.CenterScreen;
@@ -86,9 +84,8 @@ namespace Valrito.AutoReply {
 			var menu = new ContextMenuStrip();
 			menu.Items.Add("Blank rule", null, (s, e) => AddRule(new RuleData()));
 			menu.Items.Add(new ToolStripSeparator());
-			// pp is a fresh variable for each template, so each menu item adds its own template.
 			// Clone keeps the preset itself unchanged.
-			foreach (var p in Presets.All()) { var pp = p; menu.Items.Add("Template: " + p.Name, null, (s, e) => AddRule(pp.Clone())); }
+			foreach (var p in Presets.All()) menu.Items.Add("Template: " + p.Name, null, (s, e) => AddRule(p.Clone()));
 			add.Click += (s, e) => menu.Show(add, new Point(0, add.Height));
 			side.Controls.Add(add);
 			side.Controls.Add(Ui.B("Edit...", 170, (s, e) => EditSel()));
@@ -114,7 +111,7 @@ namespace Valrito.AutoReply {
 			var cancel = new Button { Text = "Cancel", Width = 110, Height = 32, DialogResult = DialogResult.Cancel };
 			// Only Save pushes the working copy into the real settings. Cancel just closes the
 			// form.
-			var ok = Ui.B("Save", 110, (s, e) => { Settings.Replace(_work); Valrito.AutoReply.Log.Info("Rules saved (" + _work.Rules.Count + ")"); DialogResult = DialogResult.OK; Close(); });
+			var ok = Ui.B("Save", 110, (s, e) => { Settings.Replace(_work); Log.Info("Rules saved (" + _work.Rules.Count + ")"); DialogResult = DialogResult.OK; Close(); });
 			bottom.Controls.Add(cancel); bottom.Controls.Add(ok);
 			CancelButton = cancel;
 
