@@ -241,12 +241,11 @@ namespace Valrito.AutoReply
             try { exe = Process.GetCurrentProcess().MainModule.FileName; } catch { }
 
             string script = Path.Combine(StageDir, "apply.ps1");
-            string q = "'";
             // PowerShell also ends a single-quoted string at typographic quotes, so those are doubled too.
-            Func<string, string> lit = s => q + Regex.Replace(s ?? "", "['\u2018\u2019\u201A\u201B]", "$0$0") + q;
+            Func<string, string> lit = s => "'" + Regex.Replace(s ?? "", "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
             var sb = new StringBuilder();
             sb.AppendLine("$src = " + lit(StagedDll) + "; $dst = " + lit(dest) + "; $info = " + lit(StagedInfo) + "; $exe = " + lit(exe));
-            sb.AppendLine("$log = " + lit(Path.Combine(Settings.Dir, "activity.log")));
+            sb.AppendLine("$log = " + lit(Log.ActivityPath));
             sb.AppendLine("$pidWait = " + Process.GetCurrentProcess().Id);
             // Waits up to 900 seconds (15 minutes) for this Outlook process to end.
             sb.AppendLine("try { Wait-Process -Id $pidWait -Timeout 900 -ErrorAction Stop } catch { }");
